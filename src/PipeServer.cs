@@ -70,6 +70,8 @@ namespace PipeConnector
                 {
                     NewDataEvent(this, e);
                 }
+                if (e.Data == "Server:\nclose")
+                    Close();
             }
 
             #region Event-handlers
@@ -143,7 +145,7 @@ namespace PipeConnector
                 if (!closing)
                 {
                     closing = true;
-                    out_stream.WriteString("Server:\n ack");
+                    out_stream.WriteString("Server:\nACK");
                     in_pipe.Close();
                     out_pipe.Close();
                 }

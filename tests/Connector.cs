@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using PipeConnector;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("PipeConnector.Tests.CloseConnectionLast", "PipeConnector.Tests")]
 
 namespace PipeConnector.Tests
 {
@@ -33,9 +38,9 @@ namespace PipeConnector.Tests
         }
 
         /// <summary>
-        /// Connects a client, starts its ReadData loop, and hands out the ServerThread that it is connected to.
+        /// Connects a client, starts its ReadData loop unless told not to, and hands out the ServerThread that it is connected to.
         /// </summary>
-        public static PipeClient Connect(string Name, out PipeServer.ServerThread Server)
+        public static PipeClient Connect(string Name, out PipeServer.ServerThread Server, bool ReadData = true)
         {
             EnsureStarted();
             PipeServer.ServerThread connected = null;
@@ -51,7 +56,8 @@ namespace PipeConnector.Tests
                 PipeServer.ConnectedEvent -= handler;
             }
             Server = connected;
-            new Thread(client.ReadData) { IsBackground = true }.Start();
+            if (ReadData)
+                new Thread(client.ReadData) { IsBackground = true }.Start();
             return client;
         }
 
@@ -65,11 +71,45 @@ namespace PipeConnector.Tests
             return received;
         }
 
+        /// <summary>
+        /// Waits until the connector's log holds the text.
+        /// </summary>
+        public static void WaitForLog(string Text)
+        {
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                using (StreamReader reader = new StreamReader(new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return reader.ReadToEnd().Contains(Text);
+            }, 10000), "not logged: " + Text);
+        }
+
+        /// <summary>
+        /// Runs the action, and fails when it hangs.
+        /// </summary>
+        public static void Within(Action Action)
+        {
+            Assert.True(Task.Run(Action).Wait(10000), "hangs: " + Action.Method.Name);
+        }
+
         public static string Next(BlockingCollection<string> Received)
         {
             string data;
             Assert.True(Received.TryTake(out data, 5000), "no message arrived");
             return data;
+        }
+    }
+}
+
+namespace PipeConnector.Tests
+{
+    /// <summary>
+    /// PipeServer.CloseConnection() takes the server's last waiting pipe, so its collection runs after every other.
+    /// </summary>
+    public class CloseConnectionLast : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> TestCollections)
+        {
+            return TestCollections.OrderBy(collection => collection.DisplayName == "CloseConnection");
         }
     }
 }

@@ -20,5 +20,70 @@ namespace PipeConnector.Tests
             Assert.Equal(long_message, Connector.Next(at_server));
             Assert.Equal("Session:\nDevice\t2\tx", Connector.Next(at_client));
         }
+
+        [Fact]
+        public void ClientsConnectedAtOnceEachReachOwnServerThread()
+        {
+            PipeServer.ServerThread first_server, second_server;
+            PipeClient first = Connector.Connect("First", out first_server);
+            PipeClient second = Connector.Connect("Second", out second_server);
+            Assert.NotSame(first_server, second_server);
+            var at_first = Connector.Received(first_server);
+            var at_second = Connector.Received(second_server);
+
+            first.SendData("from first");
+            second.SendData("from second");
+
+            Assert.Equal("from first", Connector.Next(at_first));
+            Assert.Equal("from second", Connector.Next(at_second));
+            Assert.Empty(at_first);
+        }
+
+        [Fact]
+        public void CloseIsAcknowledgedAndEndsBothSides()
+        {
+            PipeServer.ServerThread server;
+            PipeClient client = Connector.Connect("Closing", out server, ReadData: false);
+            var at_client = Connector.Received(client);
+
+            client.Close();
+            Connector.Within(client.ReadOnce);
+
+            Assert.Equal("Server:\nACK", Connector.Next(at_client));
+            Connector.WaitForLog("Client Closing successfully closed");
+            Assert.Throws<ObjectDisposedException>(() => client.ReadOnce());
+            Connector.WaitForLog("thread 'PipeServer: Closing', with thread-ID");
+        }
+
+        [Fact]
+        public void KillEndsTheOtherSide()
+        {
+            PipeServer.ServerThread killed_server, broken_server;
+            PipeClient killed = Connector.Connect("Killed", out killed_server);
+            Connector.Connect("Broken", out broken_server);
+            bool broken = false;
+            broken_server.PipeBrokenEvent += (sender, e) => broken = true;
+
+            killed.Kill();
+            broken_server.Kill();
+
+            Connector.WaitForLog("thread 'PipeServer: Killed', with thread-ID");
+            Assert.True(broken);
+        }
+    }
+
+    [Collection("CloseConnection")]
+    public class CloseConnectionTests
+    {
+        [Fact]
+        public void CloseConnectionEndsTheLastWaitingPipe()
+        {
+            Connector.EnsureStarted();
+
+            Connector.Within(PipeServer.CloseConnection);
+
+            Connector.WaitForLog("Client Closer successfully closed");
+            Connector.WaitForLog("thread 'PipeServer: Closer', with thread-ID");
+        }
     }
 }

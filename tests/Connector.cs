@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using PipeConnector;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -20,13 +19,14 @@ namespace PipeConnector.Tests
     /// </summary>
     public static class Connector
     {
+        private static readonly object _lock = new object();
         private static bool _started;
 
-        public static string LogFile = Path.Combine(Path.GetTempPath(), "ASLConnector.log");
+        public static readonly string LogFile = Path.Combine(Path.GetTempPath(), "ASLConnector.log");
 
         public static void EnsureStarted()
         {
-            lock (LogFile)
+            lock (_lock)
             {
                 if (_started)
                     return;
@@ -72,13 +72,13 @@ namespace PipeConnector.Tests
         }
 
         /// <summary>
-        /// Waits until the connector's log holds the text.
+        /// Waits until the log, the connector's unless another is named, holds the text.
         /// </summary>
-        public static void WaitForLog(string Text)
+        public static void WaitForLog(string Text, string FileName = null)
         {
             Assert.True(SpinWait.SpinUntil(() =>
             {
-                using (StreamReader reader = new StreamReader(new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                using (StreamReader reader = new StreamReader(new FileStream(FileName ?? LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     return reader.ReadToEnd().Contains(Text);
             }, 10000), "not logged: " + Text);
         }
@@ -91,17 +91,14 @@ namespace PipeConnector.Tests
             Assert.True(Task.Run(Action).Wait(10000), "hangs: " + Action.Method.Name);
         }
 
-        public static string Next(BlockingCollection<string> Received)
+        public static T Next<T>(BlockingCollection<T> Received)
         {
-            string data;
+            T data;
             Assert.True(Received.TryTake(out data, 5000), "no message arrived");
             return data;
         }
     }
-}
 
-namespace PipeConnector.Tests
-{
     /// <summary>
     /// PipeServer.CloseConnection() takes the server's last waiting pipe, so its collection runs after every other.
     /// </summary>

@@ -19,6 +19,7 @@ namespace PipeConnector.Tests
 
             Assert.Equal(long_message, Connector.Next(at_server));
             Assert.Equal("Session:\nDevice\t2\tx", Connector.Next(at_client));
+            client.Close();
         }
 
         [Fact]
@@ -37,6 +38,8 @@ namespace PipeConnector.Tests
             Assert.Equal("from first", Connector.Next(at_first));
             Assert.Equal("from second", Connector.Next(at_second));
             Assert.Empty(at_first);
+            first.Close();
+            second.Close();
         }
 
         [Fact]

@@ -31,6 +31,8 @@ namespace PipeConnector
         /// <param name="e">NewDataEventArgs - e holds string Data</param>
         protected override void OnNewData(NewDataEventArgs e)
         {
+            if (NewDataEvent == null)
+                return;
             Delegate[] subscribers = NewDataEvent.GetInvocationList();
             for (int i = 0; i < subscribers.Count(); i++)
             {

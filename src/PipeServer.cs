@@ -204,9 +204,12 @@ namespace PipeConnector
                             if ((servers[i]).Join(250))
                             {
                                 GlobalLogger.Log("PipeServer", "thread '" + servers[i].Name + "', with thread-ID [" + servers[i].ManagedThreadId.ToString() + "] finished");
-                                servers[i] = null;
-                                servers.Remove(servers[i]);
-                                mincount--;
+                                lock (servers)
+                                {
+                                    servers[i] = null;
+                                    servers.Remove(servers[i]);
+                                    mincount--;
+                                }
                             }
                         }
                     }
@@ -228,10 +231,13 @@ namespace PipeConnector
         {
             if (!_closing)
             {
-                mincount++;
-                ServerThread next_server = new ServerThread();
-                servers.Add(new Thread(new ThreadStart(next_server.ThreadTask)));
-                servers[servers.Count - 1].Start();
+                lock (servers)
+                {
+                    mincount++;
+                    ServerThread next_server = new ServerThread();
+                    servers.Add(new Thread(new ThreadStart(next_server.ThreadTask)));
+                    servers[servers.Count - 1].Start();
+                }
             }
         }
 

@@ -41,7 +41,8 @@ namespace PipeConnector
                 leftoverbyte = ioStream.ReadByte();
                 len += leftoverbyte;
                 byte[] inBuffer = new byte[len];
-                ioStream.Read(inBuffer, 0, len);
+                for (int read = 0, got = 1; read < len && got > 0; read += got)
+                    got = ioStream.Read(inBuffer, read, len - read);
                 return streamEncoding.GetString(inBuffer);
             }
             else
@@ -54,7 +55,7 @@ namespace PipeConnector
         /// function for writing a string to the ioStream.
         /// </summary>
         /// <param name="outString">string to be written to the ioStream.</param>
-        /// <returns>length of string + 2.</returns>
+        /// <returns>bytes written, the 2 length bytes included.</returns>
         public int WriteString(string outString)
         {
             int result = 0;
@@ -67,14 +68,14 @@ namespace PipeConnector
 
                     if (len > UInt16.MaxValue)
                     {
-                        len = (int)UInt16.MaxValue;
+                        len = (int)UInt16.MaxValue - 1;
                     }
                     ioStream.WriteByte((byte)(len / 256));
                     ioStream.WriteByte((byte)(len & 255));
                     ioStream.Write(outBuffer, 0, len);
                     ioStream.Flush();
 
-                    result = outBuffer.Length + 2;
+                    result = len + 2;
                 }
             }
             catch (Exception e)

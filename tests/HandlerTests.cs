@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using ASLFileHandler;
 using LaerdalSimulatorAPI;
 using PipeConnector.ClientDataHandler;
@@ -91,7 +93,7 @@ namespace PipeConnector.Tests
             Connector.Next(handled);
             Assert.Equal("ASL 5000", session.Device);
             Assert.Equal(3, session.State);
-            Assert.Equal("Starting", session.StateString);
+            Assert.Equal("Simulating", session.StateString);
             Assert.Contains("Device", changed);
 
             server.SendData("Session:\nShowAllWaveforms\tTrue");
@@ -147,6 +149,26 @@ namespace PipeConnector.Tests
         }
 
         [Fact]
+        public void ConfigRequestsWaitingTogetherKeepTheirOwnData()
+        {
+            ConfigHandler config = new ConfigHandler(Connect("ConfigTogether"));
+            Dictionary<string, ModuleData> first = null, all = null;
+            Task first_read = Task.Run(() => first = config.GetConfigFile("a.vr3", true));
+            Expect("Config:\nverbosereadpart: a.vr3 (lung_model) (spont_breath)");
+            server.SendData("Config:\nlung_model\tR\t5");
+            Thread.Sleep(200);
+            Task all_read = Task.Run(() => all = config.GetAllCurrentParams());
+            Thread.Sleep(200);
+
+            server.SendData("Config:\ncomplete");
+            Expect("Config:\nverbosereadpart:  (lung_model) (spont_breath)");
+            server.SendData("Config:\ncomplete");
+            Connector.Within(() => Task.WaitAll(first_read, all_read));
+            Assert.True(first.ContainsKey("lung_model"));
+            Assert.Empty(all);
+        }
+
+        [Fact]
         public void ParameterHandlerSubscribesTakesValuesAndSets()
         {
             MainHandler main = Connect("Parameter");
@@ -171,8 +193,16 @@ namespace PipeConnector.Tests
             parameters.BeginSet();
             resistance.Value = "7";
             compliance.Value = "25";
+            resistance.Value = "8";
             parameters.EndSet();
-            Expect("Parameter:\nbeginset lung R 7 C 25 ", "Parameter:\nendset");
+            Expect("Parameter:\nbeginset lung R 8 C 25 ", "Parameter:\nendset");
+
+            // More than 255 fields, in and out.
+            server.SendData("Parameter:\nlung" + string.Concat(Enumerable.Repeat("\tX\t0", 130)) + "\tR\t9");
+            WaitUntil(() => resistance.Value == "9");
+            string[] many = Enumerable.Range(0, 300).Select(n => "V" + n).ToArray();
+            Connector.Within(() => parameters.Set("lung", many, many));
+            Assert.EndsWith("V299 V299 ", Connector.Next(at_server));
 
             parameters.Subscribe("heart", new string[] { "HR" }, false);
             parameters.SendSubscription();

@@ -1,4 +1,8 @@
 using System;
+using System.IO.Pipes;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace PipeConnector.Tests
@@ -20,6 +24,23 @@ namespace PipeConnector.Tests
             Assert.Equal(long_message, Connector.Next(at_server));
             Assert.Equal("Session:\nDevice\t2\tx", Connector.Next(at_client));
             client.Close();
+        }
+
+        [Fact]
+        public void MessageDeliveredInPartsIsReadWhole()
+        {
+            using (var writer = new AnonymousPipeServerStream(PipeDirection.Out))
+            using (var reader = new AnonymousPipeClientStream(PipeDirection.In, writer.ClientSafePipeHandle))
+            {
+                byte[] body = Encoding.Unicode.GetBytes("Raw:\n0.5\t10");
+                writer.Write(new byte[] { 0, (byte)body.Length }, 0, 2);
+                writer.Write(body, 0, 10);
+                Task.Run(() => { Thread.Sleep(200); writer.Write(body, 10, body.Length - 10); });
+
+                string data = null;
+                Connector.Within(() => data = new StreamString(reader).ReadString());
+                Assert.Equal("Raw:\n0.5\t10", data);
+            }
         }
 
         [Fact]
@@ -47,6 +68,8 @@ namespace PipeConnector.Tests
         {
             PipeServer.ServerThread server;
             PipeClient client = Connector.Connect("Closing", out server, ReadData: false);
+            server.SendData("Session:\n2");
+            Connector.Within(client.ReadOnce);
             var at_client = Connector.Received(client);
 
             client.Close();

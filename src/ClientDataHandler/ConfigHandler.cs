@@ -61,11 +61,11 @@ namespace PipeConnector.ClientDataHandler
                 if (verbose)
                 {
                     mutex.WaitOne();
-                    _modules = new Dictionary<string, ASLFileHandler.ModuleData>();
+                    Dictionary<string, ASLFileHandler.ModuleData> modules = _modules = new Dictionary<string, ASLFileHandler.ModuleData>();
                     OnSend(new DataEventArgs("verbosereadpart: " + FileName + " (lung_model) (spont_breath)"));
                     waiter.WaitOne();
                     mutex.ReleaseMutex();
-                    return _modules;
+                    return modules;
                 }
                 else
                 {
@@ -80,11 +80,11 @@ namespace PipeConnector.ClientDataHandler
             if (verbose)
             {
                 mutex.WaitOne();
-                _modules = new Dictionary<string, ASLFileHandler.ModuleData>();
+                Dictionary<string, ASLFileHandler.ModuleData> modules = _modules = new Dictionary<string, ASLFileHandler.ModuleData>();
                 OnSend(new DataEventArgs("verbosereadpart: " + FileName + " (lung_model) (spont_breath)"));
                 waiter.WaitOne();
                 mutex.ReleaseMutex();
-                return _modules;
+                return modules;
             }
             else
             {
@@ -102,11 +102,11 @@ namespace PipeConnector.ClientDataHandler
         public Dictionary<string, ASLFileHandler.ModuleData> DiffAgainst(string FileName)
         {    
             mutex.WaitOne();
-            _modules = new Dictionary<string, ASLFileHandler.ModuleData>();
+            Dictionary<string, ASLFileHandler.ModuleData> modules = _modules = new Dictionary<string, ASLFileHandler.ModuleData>();
             OnSend(new DataEventArgs("diffpartagainst: " + FileName + " (lung_model) (spont_breath)"));
             waiter.WaitOne();
             mutex.ReleaseMutex();
-            return _modules;
+            return modules;
         }
 
         /// <summary>
@@ -123,9 +123,7 @@ namespace PipeConnector.ClientDataHandler
 
         public Dictionary<string, ASLFileHandler.ModuleData> GetAllCurrentParams()
         {
-            _modules = new Dictionary<string, ASLFileHandler.ModuleData>();
-            _modules = GetConfigFile(current_vr3, verbose: true);
-            return _modules;
+            return GetConfigFile(current_vr3, verbose: true);
         }
 
         /// <summary>

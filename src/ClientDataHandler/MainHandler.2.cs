@@ -133,7 +133,7 @@ namespace PipeConnector.ClientDataHandler
         public void Set(string Module, string[] Variables, string[] Values)
         {
             data_field_string = "set " + Module + " ";
-            for (byte i = 0; i < Variables.Length; i++)
+            for (int i = 0; i < Variables.Length; i++)
                 data_field_string += Variables[i] + " " + Values[i] + " ";
             OnSend(new DataEventArgs(data_field_string));
             data_field_string = "";
@@ -145,7 +145,7 @@ namespace PipeConnector.ClientDataHandler
         public void BeginSet(string Module, string[] Variables, string[] Values)
         {
             data_field_string = "beginset " + Module + " ";
-            for (byte i = 0; i < Variables.Length; i++)
+            for (int i = 0; i < Variables.Length; i++)
                 data_field_string += Variables[i] + " " + Values[i] + " ";
             OnSend(new DataEventArgs(data_field_string));
             data_field_string = "";
@@ -194,7 +194,7 @@ namespace PipeConnector.ClientDataHandler
             string module = field[0];
             string variable;
             string value;
-            for (byte i = 1; i < field.Length - 1; i += 2)
+            for (int i = 1; i < field.Length - 1; i += 2)
             {
                 variable = field[i];
                 value = field[i + 1];
@@ -224,8 +224,8 @@ namespace PipeConnector.ClientDataHandler
         }
 
         /// <summary>
-        /// Raised by a VariableData's SendEvent. In a batch, the same variable changing twice
-        /// before EndSet makes Add throw ArgumentException.
+        /// Raised by a VariableData's SendEvent. In a batch, a variable that changes twice before
+        /// EndSet keeps its latest value.
         /// </summary>
         void SendData(object sender, EventArgs e)
         {
@@ -234,7 +234,7 @@ namespace PipeConnector.ClientDataHandler
             {
                 if (!to_send_modules.ContainsKey(v.Module))
                     to_send_modules.Add(v.Module, new Dictionary<string, string>());
-                to_send_modules[v.Module].Add(v.Variable, v.Value);
+                to_send_modules[v.Module][v.Variable] = v.Value;
             }
             else
                 OnSend(new DataEventArgs("set " + v.Module + " " + v.Variable + " " + v.Value));

@@ -123,11 +123,12 @@ namespace PipeConnector.ClientDataHandler
         }
 
         /// <summary>
-        /// Detaches all subscribers and sets subscribers to null.
+        /// Stops taking data from the pipe, detaches all subscribers and sets subscribers to null.
         /// </summary>
         public void Close()
         {
             OnClose(EventArgs.Empty);
+            data_pipe.NewDataEvent -= new NewDataEventHandler(DataSwitcher);
 
             foreach (KeyValuePair<string, SpecificHandler> item in subscribers)
             {

@@ -26,9 +26,9 @@ namespace PipeConnector.ClientDataHandler
             WAITING = 9,
         }
         private string[] StateStrings = new string[] { "Unconnected", "Connecting", 
-                                                       "Connected", "Starting", 
-                                                       "Started", "Simulating", 
-                                                       "Paused", "Stopping",
+                                                       "Connected", "Simulating", 
+                                                       "Paused", "Starting", 
+                                                       "Started", "Stopping",
                                                        "Disconnecting", "Waiting" };
         /// <summary>
         /// Indexed by the raw state byte. A value of 10 or more throws IndexOutOfRangeException.

@@ -86,8 +86,8 @@ namespace PipeConnector
                 EventWaitHandleSecurity event_wait_handle_rules = new EventWaitHandleSecurity();
                 event_wait_handle_rules.AddAccessRule(rule);
 
-                bool loggerCreated;
-                connector_wait_handle_client = new EventWaitHandle(false, EventResetMode.AutoReset, "WaitForASLConnector", out loggerCreated, event_wait_handle_rules);
+                bool mutex_created;
+                connector_wait_handle_client = new EventWaitHandle(false, EventResetMode.AutoReset, "WaitForASLConnector", out mutex_created, event_wait_handle_rules);
 
                 ASLFileHandler.GlobalLogger.Initialize();
                 ASLFileHandler.GlobalLogger.Log("PipeConnector", "Client " + ClientName + " is starting the ASLConnector");
@@ -186,14 +186,13 @@ namespace PipeConnector
                 NewDataEvent += new NewDataEventHandler((sender, e) =>
                 {
                     //  defensive programming:
-                    int parser = e.Data.IndexOf("\n");
-                    if (parser == -1)
+                    int pos = e.Data.IndexOf("\n");
+                    if (pos == -1)
                     {
                         return;
                     }
 
-                    string header = e.Data.Substring(0, parser);
-                    string message = e.Data.Substring(parser + 1, e.Data.Length - parser - 1);
+                    string message = e.Data.Substring(pos + 1, e.Data.Length - pos - 1);
 
                     if (message == "ACK")
                     {

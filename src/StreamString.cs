@@ -68,7 +68,7 @@ namespace PipeConnector
 
                     if (len > UInt16.MaxValue)
                     {
-                        len = (int)UInt16.MaxValue - 1;
+                        len = UInt16.MaxValue - 1;
                     }
                     ioStream.WriteByte((byte)(len / 256));
                     ioStream.WriteByte((byte)(len & 255));

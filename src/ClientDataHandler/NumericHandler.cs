@@ -100,7 +100,7 @@ namespace PipeConnector.ClientDataHandler
             string[] values = Data.Split('\n');
             Dictionary<string, double[]> _data = new Dictionary<string, double[]>();
 
-            string[] splitted_line = values[0].Split('\t');
+            string[] splitted_line;
             
             for (int i = 0; i < _position.Count; i++)
             {

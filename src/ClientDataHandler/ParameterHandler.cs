@@ -190,7 +190,7 @@ namespace PipeConnector.ClientDataHandler
             // variable still typed "default" has two more fields after its value: type, then unit.
             // Example: "M\tV\t72\tT\tU" reads V=72, stores T and U, then i goes 1 -> 3 -> 5 and
             // the loop ends.
-            string[] field = Data.Split(new char[] { (char)9 });
+            string[] field = Data.Split('\t');
             string module = field[0];
             string variable;
             string value;

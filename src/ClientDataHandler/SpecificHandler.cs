@@ -33,7 +33,7 @@ namespace PipeConnector.ClientDataHandler
         /// <summary>
         /// Indexed by the raw state byte. A value of 10 or more throws IndexOutOfRangeException.
         /// </summary>
-        public string StateString { get { return StateStrings[(int)_state]; } }
+        public string StateString { get { return StateStrings[_state]; } }
 
         private byte _state;
         public byte State { get { return _state; } }
@@ -171,7 +171,7 @@ namespace PipeConnector.ClientDataHandler
             // Three forms are expected. "ShowAllWaveforms\t<bool>"; three or more fields meaning
             // device, state and so on; otherwise a state alone. Convert.ToByte throws on
             // non-numeric text or values above 255.
-            string[] field = Data.Split((char)9);
+            string[] field = Data.Split('\t');
             if (field[0] == "ShowAllWaveforms")
             {
                 _showAllWaveforms = Convert.ToBoolean(field[1]);

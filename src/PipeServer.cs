@@ -190,10 +190,10 @@ namespace PipeConnector
                     GlobalLogger.Log("PipeServer", "ASL500 pipe server started");
                     GlobalLogger.Log("PipeServer", "Waiting for client connect...");
                 }
+                ConnectedEvent += new ConnectedEventHandler(NewConnection);
                 ServerThread newserver = new ServerThread();
                 servers.Add(new Thread(new ThreadStart(newserver.ThreadTask)));
                 servers[servers.Count - 1].Start();
-                ConnectedEvent += new ConnectedEventHandler(NewConnection);
                 Thread.Sleep(10);
                 while (true)
                 {
@@ -235,8 +235,9 @@ namespace PipeConnector
                 {
                     mincount++;
                     ServerThread next_server = new ServerThread();
-                    servers.Add(new Thread(new ThreadStart(next_server.ThreadTask)));
-                    servers[servers.Count - 1].Start();
+                    Thread next_thread = new Thread(new ThreadStart(next_server.ThreadTask));
+                    next_thread.Start();
+                    servers.Add(next_thread);
                 }
             }
         }

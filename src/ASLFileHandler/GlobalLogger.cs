@@ -34,7 +34,9 @@ namespace ASLFileHandler
         {
             lock (_lock)
             {
-                File.AppendAllText(FileName, String.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}{3}", DateTime.Now, Source, Message, Environment.NewLine));
+                // shared for reading and writing: under Mono, File.AppendAllText fails while a reader has the log open
+                using (StreamWriter writer = new StreamWriter(new FileStream(FileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+                    writer.Write(String.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}{3}", DateTime.Now, Source, Message, Environment.NewLine));
             }
         }
     }
